@@ -2,8 +2,7 @@ namespace VpnAgent;
 
 static class PortalAgent
 {
-    // Deletes the portal agent's files. Links, the folder's own included, are neither followed nor
-    // deleted, so the scan in UninstallCleanup.Run still finds them and stops the uninstall.
+    // Links, the folder's own included, are left for the scan in UninstallCleanup.Run, which stops.
     internal static void Cleanup(string privateDir)
     {
         var dir = new DirectoryInfo(privateDir);

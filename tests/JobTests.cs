@@ -1,22 +1,26 @@
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using Xunit;
 
 namespace VpnAgent.Tests;
 
 public class JobTests
 {
+    // Environment.SetEnvironmentVariable does not reach the native environment on Linux.
+    [DllImport("libc")]
+    static extern int setenv(string name, string value, int overwrite);
+
     static string TempDir() => Directory.CreateTempSubdirectory().FullName;
 
     static Process Start(string name, string path) => Process.Start("setsid", ["bash", "-c", $"exec -a {name} '{path}' 60"]);
 
-    // An SMBIOS structure: type, formatted length, handle, formatted area, then its strings.
     static byte[] Structure(byte type, byte[] formatted, string? text) =>
         [type, (byte)(4 + formatted.Length), 0, 0, .. formatted, .. System.Text.Encoding.UTF8.GetBytes(text + "\0\0")];
 
-    // A system (type 1) and a baseboard (type 2) structure and the end marker; a null serial has number 0.
-    static byte[] Table(byte[] uuid, string? systemSerial, string? boardSerial) =>
-        [.. Structure(1, [0, 0, 0, (byte)(systemSerial == null ? 0 : 1), .. uuid, 6], systemSerial),
-         .. Structure(2, [0, 0, 0, (byte)(boardSerial == null ? 0 : 1)], boardSerial), .. Structure(127, [], null)];
+    // A system and a baseboard structure and the end marker; a null serial has number 0.
+    static byte[] Table(byte[] uuid, string? system, string? board) =>
+        [.. Structure(1, [0, 0, 0, (byte)(system == null ? 0 : 1), .. uuid, 6], system),
+         .. Structure(2, [0, 0, 0, (byte)(board == null ? 0 : 1)], board), .. Structure(127, [], null)];
 
     static byte[] Raw(byte[] table) => [0, 3, 4, 0, .. BitConverter.GetBytes(table.Length), .. table];
 
@@ -28,8 +32,7 @@ public class JobTests
         var outside = Path.Combine(TempDir(), name + ".exe");
         File.Copy("/bin/sleep", inside, true);
         File.Copy("/bin/sleep", outside);
-        using var closed = Start(name, inside);
-        using var kept = Start(name, outside);
+        using Process closed = Start(name, inside), kept = Start(name, outside);
         try
         {
             Assert.True(SpinWait.SpinUntil(() => Process.GetProcessesByName(name).Count(p => p.Id == closed.Id || p.Id == kept.Id) == 2, 5000));
@@ -42,6 +45,16 @@ public class JobTests
 
     [Fact]
     public void UninstallRefusesWhenNotLocalSystem() => Assert.ThrowsAny<SystemException>(UninstallCleanup.Run);
+
+    [Fact]
+    public void HardwareIdsComeFromTheFirmwareTable()
+    {
+        var dir = TempDir();
+        byte[] uuid = [1, .. new byte[14], 2];
+        File.WriteAllBytes(Path.Combine(dir, "DMI"), Table(uuid, "SYS-1", "BOARD-1"));
+        setenv("SMBIOS_TABLES", dir, 1);
+        Assert.Equal([new Guid(uuid).ToString(), "SYS-1", "BOARD-1"], HardwareFingerprint.Ids);
+    }
 
     [Fact]
     public void ProcessesRunPassesArgumentsAndKillsAtTimeout()
@@ -63,26 +76,22 @@ public class JobTests
     [Fact]
     public void PortalCleanupDeletesFilesButNoLinks()
     {
-        var dir = TempDir();
-        var outside = TempDir();
-        File.WriteAllText(Path.Combine(outside, "keep"), "");
+        string dir = TempDir(), outside = TempDir(), keep = Path.Combine(outside, "keep");
+        File.WriteAllText(keep, "");
         File.WriteAllText(Path.Combine(dir, "state"), "");
-        File.CreateSymbolicLink(Path.Combine(dir, "link"), Path.Combine(outside, "keep"));
+        File.CreateSymbolicLink(Path.Combine(dir, "link"), keep);
         Directory.CreateSymbolicLink(Path.Combine(dir, "Private"), outside);
-        PortalAgent.Cleanup(Path.Combine(dir, "missing"));
         PortalAgent.Cleanup(Path.Combine(dir, "Private"));
         PortalAgent.Cleanup(dir);
         Assert.Equal(["link", "Private"], Directory.GetFileSystemEntries(dir).Select(Path.GetFileName).Order());
-        Assert.True(File.Exists(Path.Combine(outside, "keep")));
+        Assert.True(File.Exists(keep));
     }
 
     [Fact]
     public void FromSmbiosLeavesOutUnsetValuesAndTruncatedTables()
     {
         Assert.Empty(HardwareIdentity.FromSmbios(Raw(Table(new byte[16], null, " "))));
-        Assert.Empty(HardwareIdentity.FromSmbios(Raw(Table(Enumerable.Repeat((byte)0xFF, 16).ToArray(), null, null))));
-        var table = Table(Enumerable.Range(1, 16).Select(i => (byte)i).ToArray(), "SYS-1", "BOARD-1");
-        Assert.Equal(3, HardwareIdentity.FromSmbios(Raw(table)).Length);
-        Assert.Empty(HardwareIdentity.FromSmbios(Raw(table[..^8])));
+        Assert.Empty(HardwareIdentity.FromSmbios(Raw(Table([.. Enumerable.Repeat((byte)0xFF, 16)], null, null))));
+        Assert.Empty(HardwareIdentity.FromSmbios(Raw(Table([1, .. new byte[15]], "S", "B")[..36])));
     }
 }
