@@ -9,7 +9,8 @@ static class HardwareIdentity
     // runs past the table's end gives an empty list rather than partial data.
     internal static string[] FromSmbios(byte[] raw)
     {
-        var end = raw.Length < 8 ? long.MaxValue : 8L + BinaryPrimitives.ReadUInt32LittleEndian(raw.AsSpan(4));
+        if (raw.Length < 8) return [];
+        var end = 8L + BinaryPrimitives.ReadUInt32LittleEndian(raw.AsSpan(4));
         if (end > raw.Length) return [];
         var ids = new List<string>();
         for (var pos = 8; pos < end && raw[pos] != 127;)

@@ -22,8 +22,9 @@ static unsigned char *read_file(const char *dir, const char *name, uint32_t *siz
 
 uint32_t GetSystemFirmwareTable(uint32_t provider, uint32_t table, unsigned char *buffer, uint32_t size)
 {
-    const char *dir = getenv("SMBIOS_TABLES") ? getenv("SMBIOS_TABLES") : "/sys/firmware/dmi/tables";
+    const char *dir = getenv("SMBIOS_TABLES");
     uint32_t length, entry_length;
+    if (!dir) dir = "/sys/firmware/dmi/tables";
     unsigned char *dmi = provider == 0x52534D42 ? read_file(dir, "DMI", &length) : NULL;
     if (!dmi || !length) { free(dmi); return 0; }
     unsigned char *entry = read_file(dir, "smbios_entry_point", &entry_length);
