@@ -38,7 +38,7 @@ static class UninstallCleanup
         {
             if (p.Id == Environment.ProcessId) continue;
             try { if (string.Equals(p.MainModule?.FileName, expected, StringComparison.OrdinalIgnoreCase)) { p.Kill(entireProcessTree: true); p.WaitForExit(5000); } }
-            catch (InvalidOperationException) { continue; }
+            catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception) { continue; }
         }
         var tapctl = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "OpenVPN", "bin", "tapctl.exe");
         // Matches the two fixed names, or the prefix plus exactly eight lowercase hex digits.
